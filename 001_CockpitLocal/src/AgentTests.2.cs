@@ -10,7 +10,7 @@ internal static partial class AgentTests
 {
     /// <summary>Offline end-to-end checks against temporary files only; no organization, model
     /// credential or network is touched.</summary>
-    internal static async Task<int> Run()
+    internal static async Task<int> RunOfflineEndToEnd()
     {
         var temp = Path.Combine(Path.GetTempPath(), "cockpit-local-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(temp);
