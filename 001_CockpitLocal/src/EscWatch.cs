@@ -50,9 +50,11 @@ internal static class EscWatch
         start.ArgumentList.Add("test-xi2"); start.ArgumentList.Add("--root");
         Process process;
         try { process = Process.Start(start)!; } catch (Win32Exception) { return false; }
-        // xinput lists the devices once it is connected; no line within a second means no listener.
+        // xinput lists the devices once it is connected, then selects the root's events; no line
+        // within a second, or an exit right after (another client holds the selection), means no
+        // listener.
         var first = process.StandardOutput.ReadLineAsync();
-        if (!first.Wait(1000) || first.Result == null) { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); return false; }
+        if (!first.Wait(1000) || first.Result == null || process.WaitForExit(200)) { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); return false; }
         lock (Sync) listener = process;
         _ = Task.Run(async () =>
         {

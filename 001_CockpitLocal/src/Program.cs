@@ -20,7 +20,7 @@ internal static class Program
             return first != 0 || second != 0 ? 1 : 0;
         }
         // Beside the updater's data: approval policies, job logs and job events.
-        var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvaria", "CockpitCustomer", "Agent");
+        var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Galvaria", "CockpitCustomer", "Agent");
         Directory.CreateDirectory(data);
         var writer = new SemaphoreSlim(1, 1);
         async Task Send(JsonObject message)
@@ -79,6 +79,7 @@ internal static class Program
             }
         }
         tools.KillJobs();
+        EscWatch.Stop();
         gate.Deactivate();
         return 0;
     }

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 namespace CockpitUpdates;
 internal static class Packages{
-const string Web="https://downloads.example/console/website-preview/downloads/";
+static string Web=>Environment.GetEnvironmentVariable("COCKPIT_UPDATE_WEB")??"https://downloads.example/console/website-preview/downloads/";
 internal static string[] Sources(bool skipMirror)=>skipMirror?[Web]:[.. Mirrors,Web];
 internal static string[] Candidates(string platform)=>platform is "mac-arm64" or "mac-x64"?[platform,"mac-universal"]:[platform];
 internal static string FileName(string platform,string version)=>platform switch{
@@ -57,7 +57,7 @@ expanded+=e.Length;if(expanded>3_000_000_000||e.Length>1_000_000_000||seen.Count
 var target=Path.GetFullPath(Path.Combine(destination,rel));if(!target.StartsWith(Path.GetFullPath(destination)+Path.DirectorySeparatorChar,StringComparison.Ordinal))throw new InvalidDataException("Archive path escaped");
 // CreateNew fails on an existing file, and a length check catches entries whose stated size
 // differs from their data.
-if(rel.EndsWith('/'))Directory.CreateDirectory(target);else{Directory.CreateDirectory(Path.GetDirectoryName(target)!);using var input=e.Open();using var output=new FileStream(target,FileMode.CreateNew);input.CopyTo(output);if(output.Length!=e.Length)throw new InvalidDataException("Truncated file");}}
+if(rel.EndsWith('/'))Directory.CreateDirectory(target);else{Directory.CreateDirectory(Path.GetDirectoryName(target)!);using var input=e.Open();using var output=new FileStream(target,FileMode.CreateNew);input.CopyTo(output);if(output.Length!=e.Length)throw new InvalidDataException("Truncated file");if(!OperatingSystem.IsWindows()&&e.ExternalAttributes>>16!=0)File.SetUnixFileMode(target,(UnixFileMode)(e.ExternalAttributes>>16&4095));}}
 var mac=Mac(release.Platform);var app=mac?Path.Combine(destination,"驾驶舱客户版.app"):destination;
 var marker=JsonNode.Parse(File.ReadAllText(Path.Combine(app,mac?"Contents/Resources/customer-release.json":"customer-release.json")))!;
 if(marker["app"]?.GetValue<string>()!="com.galvaria.cockpit.customer"||marker["version"]?.GetValue<string>()!=release.Version)throw new InvalidDataException("Package identity mismatch");
@@ -68,4 +68,4 @@ foreach(var relative in requiredPaths)if(!File.Exists(Path.Combine(app,relative)
 // A Mac package must hold only the app bundle at its root; on Windows, extra entries are allowed.
 if(mac&&Directory.GetFileSystemEntries(destination).Length!=1)throw new InvalidDataException("Unexpected package root");
 return app;}
-internal static readonly string[] Mirrors=["https://mirror.example/console/website-preview/downloads/"];}
+internal static string[] Mirrors=>Environment.GetEnvironmentVariable("COCKPIT_UPDATE_MIRRORS")?.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries)??["https://mirror.example/console/website-preview/downloads/"];}
