@@ -7,7 +7,7 @@ export PATH="$PATH:$HOME/.dotnet/tools"
 # -noreset, Xvfb resets (and re-centres the pointer) each time its last client disconnects.
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :99 -screen 0 1280x800x24 -noreset >/dev/null 2>&1 &
-  xvfb=$!; trap 'kill $xvfb' EXIT; export DISPLAY=:99; sleep 1
+  xvfb=$!; trap 'kill $xvfb 2>/dev/null || true' EXIT; export DISPLAY=:99; sleep 1
 fi
 # The handoff test runs the published single-file updater, as the desktop app does.
 dotnet publish 002_CockpitUpdates -c Release --use-current-runtime -p:PublishSingleFile=true --self-contained false -o out/updater
