@@ -29,8 +29,7 @@ internal sealed partial class FileTools
         process.StandardInput.Close();
         var error = process.StandardError.ReadToEndAsync();
         using var output = new MemoryStream();
-        process.StandardOutput.BaseStream.CopyTo(output);
-        if (!process.WaitForExit(10000)) { process.Kill(); throw new InvalidOperationException(command[0] + " 没有响应"); }
+        if (!process.StandardOutput.BaseStream.CopyToAsync(output).Wait(10000) || !process.WaitForExit(10000)) { process.Kill(); throw new InvalidOperationException(command[0] + " 没有响应"); }
         if (process.ExitCode != 0) throw new InvalidOperationException(command[0] + "：" + error.Result.Trim());
         return output.ToArray();
     }
@@ -88,7 +87,7 @@ internal sealed partial class FileTools
         return new() { ["ok"] = true, ["image"] = new JsonObject { ["mime"] = "image/jpeg", ["data"] = data }, ["width"] = width, ["height"] = height };
     }
 
-    private static void ClickAt(int x, int y) => Desktop("xdotool", "mousemove", "--sync", x.ToString(), y.ToString(), "click", "1");
+    private static void ClickAt(int x, int y) => Desktop("xdotool", "mousemove", x.ToString(), y.ToString(), "click", "1");
     private static void TypeText(string text) => Desktop("xdotool", "type", "--delay", "20", "--", text);
     private static void PressKey(string combo) => Desktop("xdotool", "key", "--", combo);
 }
