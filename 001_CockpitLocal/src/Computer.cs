@@ -60,6 +60,7 @@ internal sealed partial class FileTools
     }
 
     private (double X, double Y) Cursor() => CursorProbe != null ? CursorProbe() : ReadCursor();
+    private static Focus? CurrentFocus() => FocusProbe != null ? FocusProbe() : ReadFocus();
 
     private async Task<JsonObject> Computer(JsonObject args, CancellationToken ct)
     {
@@ -114,7 +115,7 @@ internal sealed partial class FileTools
         var result = ShotProbe != null ? ShotProbe() : Capture(displays[index]);
         lock (sync)
         {
-            shot = true; shotFocus = FocusProbe != null ? FocusProbe() : ReadFocus();
+            shot = true; shotFocus = CurrentFocus();
             shotDisplay = ShotProbe == null ? displays[index] : null;
             factor = shotDisplay != null && result["width"] is JsonNode width ? (double)shotDisplay.W / width.GetValue<int>() : 1;
         }
@@ -136,7 +137,7 @@ internal sealed partial class FileTools
     private JsonObject? Refused(int sent, string unit)
     {
         if (!shot) return Fail("请先截图（screenshot）再点击或输入");
-        var now = FocusProbe != null ? FocusProbe() : ReadFocus();
+        var now = CurrentFocus();
         if (now == null || now.Window == 0 && now.Title.Length == 0 || shotFocus is Focus then && then.Pid == now.Pid && then.Window == now.Window) return null;
         var error = $"焦点窗口从「{Name(shotFocus)}」变成了「{Name(now)}」，" + (sent > 0 ? $"只发出了前 {sent} {unit}" : "什么都没有发出") + "；请重新截图确认";
         return new() { ["ok"] = false, ["error"] = error, ["focus_changed"] = true, ["typed"] = sent };
@@ -173,12 +174,13 @@ internal sealed partial class FileTools
         var (mods, key, error) = ParseCombo(text);
         if (error != null) return Fail(error);
         var combo = string.Join("+", mods.Append(KeySym(key)));
-        for (var pressed = 0; pressed < Math.Clamp(repeat, 1, 100); pressed++)
+        repeat = Math.Clamp(repeat, 1, 100);
+        for (var pressed = 0; pressed < repeat; pressed++)
         {
             if (Refused(pressed, "次") is JsonObject refused) return refused;
             if (InputProbe != null) InputProbe(combo); else PressKey(combo);
         }
-        return new() { ["ok"] = true, ["typed"] = Math.Clamp(repeat, 1, 100) };
+        return new() { ["ok"] = true, ["typed"] = repeat };
     }
 
     private static readonly Dictionary<string, string> Modifiers = new()

@@ -325,7 +325,8 @@ internal sealed partial class FileTools
     {
         var pattern = Str(args, "pattern") ?? throw new ArgumentException("缺少 pattern 参数");
         var regex = new Regex(Flag(args, "regex") ? pattern : Regex.Escape(pattern), Flag(args, "ignore_case") ? RegexOptions.IgnoreCase : RegexOptions.None, TimeSpan.FromSeconds(2));
-        var glob = Str(args, "glob") is string include ? Glob(include) : null;
+        var include = Str(args, "glob");
+        var glob = include == null ? null : Glob(include);
         var folders = await Folders(args, ct);
         var output = new StringBuilder();
         var matches = 0;
@@ -333,7 +334,7 @@ internal sealed partial class FileTools
             foreach (var file in File.Exists(folder) ? [folder] : Walk(folder))
             {
                 ct.ThrowIfCancellationRequested();
-                if (Protected(file) || glob != null && !Matches(glob, Str(args, "glob")!, folder, file)) continue;
+                if (Protected(file) || glob != null && !Matches(glob, include!, folder, file)) continue;
                 var bytes = File.ReadAllBytes(file);
                 if (bytes.AsSpan(0, Math.Min(bytes.Length, 8000)).Contains((byte)0)) continue;
                 var lines = Lines(Decode(bytes).Text);

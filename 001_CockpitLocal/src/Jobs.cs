@@ -150,7 +150,7 @@ internal sealed partial class FileTools
         Directory.CreateDirectory(jobsDirectory);
         var started = Launch(command, cwd, log: Path.Combine(jobsDirectory, Guid.NewGuid().ToString("N") + ".log"));
         Watch(started);
-        return new() { ["ok"] = true, ["job_id"] = started.Id, ["log"] = started.Log };
+        return new() { ["ok"] = true, ["job_id"] = started.Id };
     }
 
     private Job? Find(JsonObject args)
