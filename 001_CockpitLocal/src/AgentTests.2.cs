@@ -19,6 +19,7 @@ internal static partial class AgentTests
         Directory.CreateDirectory(root);
         Directory.CreateDirectory(outside);
         int assertions = 0;
+        FileTools? allowedAll = null;
 
         void Assert(bool condition)
         {
@@ -137,7 +138,7 @@ internal static partial class AgentTests
             var windows = OperatingSystem.IsWindows();
             var each = false;
             var eachPrompts = 0;
-            var allowedAll = new FileTools(() => scope, (_, _, _) => Task.FromResult(true), null,
+            allowedAll = new FileTools(() => scope, (_, _, _) => Task.FromResult(true), null,
                 (_, _, _) => { eachPrompts++; return Task.FromResult(each); }, Path.Combine(temp, "jobs"));
             var autoDenied = await allowedAll.Execute("start_job",
                 new JsonObject { ["command"] = "echo denied", ["cwd"] = root }, default);
@@ -750,6 +751,6 @@ internal static partial class AgentTests
             Console.WriteLine(new JsonObject { ["result"] = "FAIL", ["assertions"] = assertions, ["error_type"] = ex.GetType().Name }.ToJsonString());
             return 1;
         }
-        finally { Directory.Delete(temp, true); }
+        finally { allowedAll?.KillJobs(); Directory.Delete(temp, true); }
     }
 }

@@ -31,6 +31,7 @@ internal static partial class AgentTests
         Directory.CreateDirectory(root);
         Directory.CreateDirectory(outside);
         var assertions = 0;
+        FileTools? jobs = null;
 
         // The first failing check throws straight to the FAIL report, identified by its call site.
         // The counter rises only after a check passes.
@@ -174,7 +175,7 @@ internal static partial class AgentTests
                 var eachPrompts = 0;
                 // Jobs ask their own (fourth) delegate for every start, even though the general
                 // confirmation always approves.
-                var jobs = new FileTools(() => roots, (_, _, _) => Task.FromResult(true), null,
+                jobs = new FileTools(() => roots, (_, _, _) => Task.FromResult(true), null,
                     (_, _, _) => { eachPrompts++; return Task.FromResult(each); }, Path.Combine(dir, "jobs"));
 
                 var started = await jobs.Execute("start_job", new JsonObject { ["command"] = "echo denied", ["cwd"] = root }, default);
@@ -963,6 +964,8 @@ internal static partial class AgentTests
         }
         finally
         {
+            // Jobs a failed check left running are stopped first, or they would hold the folder.
+            jobs?.KillJobs();
             Directory.Delete(dir, true);
         }
     }

@@ -235,7 +235,7 @@ internal sealed class ApprovalGate
             await emit(new JsonObject
             {
                 ["type"] = "approval", ["id"] = id, ["kind"] = folder == null ? (always ? "always" : control ? "control" : "action") : "folder",
-                ["title"] = title, ["detail"] = detail, ["account_scope"] = folder == null, ["folder_wildcard_scope"] = folder != null,
+                ["title"] = title, ["detail"] = detail, ["account_scope"] = folder == null && !control, ["folder_wildcard_scope"] = folder != null,
             });
             // A timeout returns 0 through the catch below. Cancellation is not caught, so the
             // caller sees OperationCanceledException.

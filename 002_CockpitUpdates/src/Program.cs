@@ -29,9 +29,9 @@ internal class Program
                 var startup = new ProcessStartInfo(copy) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
                 foreach (string value in new[] { "install", args[1], args[2], args[3] }) startup.ArgumentList.Add(value);
                 using var next = Process.Start(startup)!; using var watch = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-                // The installer has 60 seconds to print its first line; silence becomes an
-                // installer-timeout block.
-                string? signal; try { signal = await next.StandardOutput.ReadLineAsync(watch.Token); } catch (OperationCanceledException error) { throw new UpdateBlockedException("installer-timeout", "Installer did not respond", error); }
+                // The installer has 60 seconds to print its first line; silence stops it and
+                // becomes an installer-timeout block.
+                string? signal; try { signal = await next.StandardOutput.ReadLineAsync(watch.Token); } catch (OperationCanceledException error) { next.Kill(true); await next.WaitForExitAsync(); throw new UpdateBlockedException("installer-timeout", "Installer did not respond", error); }
                 // A non-ready first line is parsed as JSON for a reason; unparsable output falls
                 // back to installer-not-ready.
                 if (signal != "INSTALL_READY") { string? reason = null; try { reason = JsonNode.Parse(signal ?? "")?["reason"]?.GetValue<string>(); } catch { } throw new UpdateBlockedException(reason ?? "installer-not-ready", "Installer not ready"); }
