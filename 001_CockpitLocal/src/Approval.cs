@@ -200,10 +200,10 @@ internal sealed class ApprovalGate
     /// wildcard folder grant is kept only in this Agent process.
     /// 0 = deny, 1 = allow one time, 2 = allow all for this directory.
     internal Task<int> RequestFolder(string folder, string detail, CancellationToken ct)
-        => Ask("允许 AI 访问未授权的文件夹？", detail, folder, ct) is Task<int> task ? task : Task.FromResult(0);
+        => Ask("允许 AI 访问未授权的文件夹？", detail, folder, ct);
 
     internal Task<int> RequestControl(string detail, CancellationToken ct)
-        => Ask("允许 AI 操作这台电脑？", detail, null, ct, control: true) is Task<int> task ? task : Task.FromResult(0);
+        => Ask("允许 AI 操作这台电脑？", detail, null, ct, control: true);
 
     private async Task<int> Ask(string title, string detail, string? folder, CancellationToken ct,
         bool always = false, bool control = false)
@@ -263,13 +263,13 @@ internal static class ApprovalTests
         int prompts = 0;
         string? lastKind = null;
         var requests = Channel.CreateUnbounded<string>();
-        Task Record(JsonObject event_)
+        Task Record(JsonObject message)
         {
-            if (event_["type"]?.GetValue<string>() == "approval")
+            if (message["type"]?.GetValue<string>() == "approval")
             {
                 prompts++;
-                lastKind = event_["kind"]?.GetValue<string>();
-                requests.Writer.TryWrite(event_["id"]!.GetValue<string>());
+                lastKind = message["kind"]?.GetValue<string>();
+                requests.Writer.TryWrite(message["id"]!.GetValue<string>());
             }
             return Task.CompletedTask;
         }
