@@ -162,7 +162,7 @@ namespace CockpitUpdates
                 idle = now > before ? 0 : idle + 1;
                 // Backoff steps through 2, 5, 10, then 20 seconds per idle pass; the delay is cut
                 // short by the overall deadline.
-                if (idle > 0) try { await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, idle == 1 ? 2 : idle == 2 ? 5 : idle == 3 ? 10 : 20)), deadline.Token); }
+                if (idle > 0) try { await Task.Delay(TimeSpan.FromSeconds(idle == 1 ? 2 : idle == 2 ? 5 : idle == 3 ? 10 : 20), deadline.Token); }
                 catch (OperationCanceledException) { throw new IOException("Download incomplete", last); }
             }
         }
@@ -198,7 +198,7 @@ namespace CockpitUpdates
             // Truncating to the offset drops any bytes past the resume point before appending, and
             // for a full response empties the file.
             output.SetLength(offset); output.Seek(offset, SeekOrigin.Begin);
-            var buffer = new byte[64 * 1024]; long length2 = offset; progress?.Invoke(length2);
+            var buffer = new byte[64 * 1024]; long received = offset; progress?.Invoke(received);
             while (true)
             {
                 int count;
@@ -206,13 +206,13 @@ namespace CockpitUpdates
                 // survives while a connection that goes silent for the stall limit is cancelled.
                 using (var read = CancellationTokenSource.CreateLinkedTokenSource(ct)) { read.CancelAfter(stall); count = await input.ReadAsync(buffer, read.Token); }
                 if (count == 0) break;
-                length2 += count; if (length2 > total) throw new InvalidDataException("Response too large");
-                await output.WriteAsync(buffer.AsMemory(0, count), ct); progress?.Invoke(length2);
+                received += count; if (received > total) throw new InvalidDataException("Response too large");
+                await output.WriteAsync(buffer.AsMemory(0, count), ct); progress?.Invoke(received);
             }
             await output.FlushAsync(ct);
             // False when the stream ended early; the caller then retries and resumes from the new
             // file length.
-            return length2 == total;
+            return received == total;
         }
 
         private static JsonObject Ready(Release r) => new() { ["status"] = "ready", ["version"] = r.Version, ["notes"] = r.Notes };
@@ -323,9 +323,9 @@ namespace CockpitUpdates
 
         internal static async Task<bool> LaunchHealthy(string target, string ready)
         {
-            var arguments = new ProcessStartInfo(Executable(target)) { UseShellExecute = false, WorkingDirectory = target };
-            arguments.ArgumentList.Add("--update-ready"); arguments.ArgumentList.Add(ready);
-            using var process = Process.Start(arguments);
+            var startup = new ProcessStartInfo(Executable(target)) { UseShellExecute = false, WorkingDirectory = target };
+            startup.ArgumentList.Add("--update-ready"); startup.ArgumentList.Add(ready);
+            using var process = Process.Start(startup);
             if (process == null) return false;
             // 120 polls of 500 ms give the new version about 60 seconds to signal readiness before
             // it is killed.
