@@ -45,11 +45,11 @@ var rel=e.FullName;var normalized=rel.TrimEnd('/');
 // Also reject Win32 alternate data streams and trailing dots/spaces so every OS
 // extracts the same package and never creates files outside the destination.
 if(string.IsNullOrEmpty(normalized)||rel.Contains('\\')||rel.StartsWith('/')||rel.Contains(':')||rel.Split('/').Any(p=>p is "."or".."||p.EndsWith(' ')||p.EndsWith('.'))||!seen.Add(normalized))throw new InvalidDataException("Unsafe/duplicate archive path");
-// The upper 16 bits hold the Unix mode; masking with 61440 (0xF000) keeps just the file-type bits.
-var unixMode=e.ExternalAttributes>>16&61440;
+// The upper 16 bits hold the Unix mode; masking with 0xF000 keeps just the file-type bits.
+var unixMode=e.ExternalAttributes>>16&0xF000;
 // Only regular files, directories or entries with no Unix type pass; symlinks and devices are
-// refused, as is the Windows reparse-point attribute (1024).
-if(unixMode is not(0 or 0x8000 or 0x4000)||(e.ExternalAttributes&1024)!=0)throw new InvalidDataException("Archive link or special file");
+// refused, as is the Windows reparse-point attribute.
+if(unixMode is not(0 or 0x8000 or 0x4000)||(e.ExternalAttributes&(int)FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("Archive link or special file");
 // Limits use the sizes the archive states, and the count covers files and directories alike.
 expanded+=e.Length;if(expanded>3_000_000_000||e.Length>1_000_000_000||seen.Count>20000)throw new InvalidDataException("Expanded package too large");
 // Second guard after the name checks: the resolved path must sit strictly inside destination, so
